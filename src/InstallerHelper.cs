@@ -170,7 +170,6 @@ namespace FenbeRex.RenmeRel
                 {
                     string appName = Process.GetCurrentProcess().ProcessName;
                     string logName = "Application";
-                    string message = errMsg;
                     // SourceExists and CreateEventSource need administrator rights; if they fail,
                     // the catch returns cres unchanged.
                     if (!EventLog.SourceExists(appName))
@@ -178,7 +177,7 @@ namespace FenbeRex.RenmeRel
                         EventLog.CreateEventSource(appName, logName);
                     }
 
-                    EventLog.WriteEntry(appName, message, EventLogEntryType.Error, 1);
+                    EventLog.WriteEntry(appName, errMsg, EventLogEntryType.Error, 1);
                 }
                 catch (Exception)
                 {
