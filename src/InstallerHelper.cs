@@ -154,7 +154,7 @@ namespace FenbeRex.RenmeRel
             {
                 if (string.IsNullOrEmpty(errMsg))
                 {
-                    errMsg = string.Format("Error: Could not approve FenbeRex license");
+                    errMsg = "Error: Could not approve FenbeRex license";
                 }
                 cres = 0;
             }
